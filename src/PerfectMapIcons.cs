@@ -1193,6 +1193,6 @@ public sealed class PerfectMapIcons : BaseUnityPlugin
         // These collections are static and outlive this instance, so they are emptied along with
         // the destroyed assets.
         Sprites.Clear(); Textures.Clear(); Custom.Clear(); ScaledIcons.Clear(); ById.Clear(); FieldCache.Clear(); BasePos.Clear(); BossMemo.Clear(); locationMemo.Clear(); overrides.Clear(); reported.Clear(); Warned.Clear();
-        UIFont = null; panel = null; panelRect = null; panelCanvas = null; currentMap = null; bossPinType = null; LocTokens = null;
+        UIFont = null; panel = null; panelRect = null; panelCanvas = null; currentMap = null; bossPinType = null; LocTokens = null; locReady = false;
     }
 }

@@ -89,7 +89,7 @@ public class Minimap : MonoBehaviour
         m_pinPrefab = pin.gameObject;
     }
 
-    void Start() { SelectIcon(PinType.Icon0); }
+    public void Start() { SelectIcon(PinType.Icon0); }
 
     public Sprite GetSprite(PinType type)
     {

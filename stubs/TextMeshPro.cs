@@ -5,7 +5,7 @@ using UnityEngine.UI;
 namespace TMPro
 {
     public sealed class TMP_FontAsset : Object { }
-    public enum TextAlignmentOptions { Left, Center, Right }
+    public enum TextAlignmentOptions { Left, Center }
 
     public class TMP_Text : Graphic
     {

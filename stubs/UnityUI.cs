@@ -33,7 +33,7 @@ namespace UnityEngine.UI
 
     public struct Navigation
     {
-        public enum Mode { None, Horizontal, Vertical, Automatic, Explicit }
+        public enum Mode { Automatic, Explicit }
         public Mode mode;
         public Selectable selectOnUp, selectOnDown, selectOnLeft, selectOnRight;
     }
