@@ -20,7 +20,7 @@ public sealed class JobTests : IDisposable
 
     public JobTests() { Directory.CreateDirectory("BepInEx/config"); }
 
-    Minimap Start(bool open, params string[] locations)
+    void Start(bool open, params string[] locations)
     {
         Console.SetOut(log);
         manager = new GameObject("BepInEx_Manager");
@@ -28,7 +28,6 @@ public sealed class JobTests : IDisposable
         map = new GameObject("Minimap", typeof(RectTransform)).AddComponent<Minimap>();
         foreach (string n in locations) map.m_locationIcons.Add(new Minimap.LocationSpriteData { m_name = n, m_icon = Minimap.Blank(n) });
         if (open) MonoBehaviour.RunFrame(0f);
-        return map;
     }
 
     public void Dispose()
