@@ -65,12 +65,12 @@ namespace BepInEx.Configuration
         }
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
+            string id = section + "\n" + key, raw;
             object e;
-            if (entries.TryGetValue(section + "\n" + key, out e)) return (ConfigEntry<T>)e;
-            string raw;
-            ConfigEntry<T> entry = new ConfigEntry<T>(saved.TryGetValue(section + "\n" + key, out raw)
+            if (entries.TryGetValue(id, out e)) return (ConfigEntry<T>)e;
+            ConfigEntry<T> entry = new ConfigEntry<T>(saved.TryGetValue(id, out raw)
                 ? (T)Convert.ChangeType(raw, typeof(T), CultureInfo.InvariantCulture) : defaultValue);
-            entries[section + "\n" + key] = entry;
+            entries[id] = entry;
             return entry;
         }
     }

@@ -172,7 +172,7 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         internal static readonly List<MonoBehaviour> Live = new List<MonoBehaviour>();
-        static double clock;
+        internal static double Clock { get; private set; }
         List<Coroutine> routines = new List<Coroutine>();
         bool started;
         public Coroutine StartCoroutine(IEnumerator routine)
@@ -185,7 +185,7 @@ namespace UnityEngine
         // The host's one call that Unity doesn't have: real time passes, then one frame runs.
         public static void RunFrame(float seconds)
         {
-            clock += seconds;
+            Clock += seconds;
             foreach (MonoBehaviour b in Live.ToArray())
             {
                 if (b.destroyed || !b.gameObject.activeInHierarchy) continue;
@@ -193,11 +193,10 @@ namespace UnityEngine
                 foreach (Coroutine c in b.routines.ToArray())
                 {
                     WaitForSecondsRealtime w = c.routine.Current as WaitForSecondsRealtime;
-                    if (b.routines.Contains(c) && (w == null || clock >= w.until) && !c.routine.MoveNext()) b.routines.Remove(c);
+                    if (b.routines.Contains(c) && (w == null || Clock >= w.until) && !c.routine.MoveNext()) b.routines.Remove(c);
                 }
             }
         }
-        internal static double Clock { get { return clock; } }
         internal override Component Copy()
         {
             MonoBehaviour b = (MonoBehaviour)base.Copy();
