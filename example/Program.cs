@@ -44,7 +44,11 @@ static class Program
                     case "dblclick": map.OnMapDblClick(); break;
                     case "middleclick": map.OnMapMiddleClick(); break;
                     case "remove": map.RemovePinUnderPointer(); break;
-                    case "mode": map.m_mode = (Minimap.MapMode)Enum.Parse(typeof(Minimap.MapMode), rest, true); break;
+                    case "mode":
+                        map.m_mode = (Minimap.MapMode)Enum.Parse(typeof(Minimap.MapMode), rest, true);
+                        // The game shows the marker panel on the large map only.
+                        panel.gameObject.SetActive(map.m_mode == Minimap.MapMode.Large);
+                        break;
                     case "wait":
                         for (double t = double.Parse(rest); t > 0; t -= 0.05) MonoBehaviour.RunFrame(0.05f);
                         break;

@@ -843,8 +843,8 @@ public sealed class PerfectMapIcons : BaseUnityPlugin
     {
         while (true)
         {
-            // Only runs while the marker panel is shown in the hierarchy.
-            if (currentMap != null && panel != null && panel.activeInHierarchy)
+            // Runs on the small map, where the marker panel is hidden, or while the panel is shown.
+            if (currentMap != null && panel != null && (panel.activeInHierarchy || IsSmallMapMode(currentMap)))
             {
                 ApplyShipPins(currentMap);
                 RefreshPlacedShipPinSizes(currentMap);

@@ -207,6 +207,9 @@ public sealed class JobTests : IDisposable
     public void ShipWatch()
     {
         Start(true);
+        // The small map hides the marker panel.
+        GameObject panel = map.m_selectedIcon0.transform.parent.parent.gameObject;
+        panel.SetActive(false);
         Image ship = map.m_smallShipMarker.GetComponent<Image>();
         RectTransform placed = map.AddPin(new Vector3(0f, 0f, 0f), (PinType)127, "", true, false).m_iconElement;
         RectTransform other = map.AddPin(new Vector3(0f, 0f, 0f), PinType.Icon2, "", true, false).m_iconElement;
@@ -217,6 +220,7 @@ public sealed class JobTests : IDisposable
         Assert.Equal("PMI_PlayerShipMarker", ship.sprite.name);
         Assert.Equal(new[] { 39f, 37f }, new[] { placed.sizeDelta.x, other.sizeDelta.x });
         map.m_mode = Minimap.MapMode.Large;
+        panel.SetActive(true);
         MonoBehaviour.RunFrame(0.25f);
         Assert.Equal(34f, placed.sizeDelta.x);
     }
@@ -230,6 +234,7 @@ public sealed class JobTests : IDisposable
         RectTransform spawn = map.AddPin(new Vector3(0f, 0f, 0f), PinType.Icon3, "Spawn", false, false).m_iconElement;
         for (int i = 0; i < 4; i++) MonoBehaviour.RunFrame(0.25f);
         Assert.Equal(new[] { 39f, 37f, 32f, 32f }, new[] { map.m_largeShipMarker.sizeDelta.x, pin.sizeDelta.x, ping.sizeDelta.x, spawn.sizeDelta.x });
+        map.m_mode = Minimap.MapMode.None;
         map.m_selectedIcon0.transform.parent.parent.gameObject.SetActive(false);
         RectTransform late = map.AddPin(new Vector3(0f, 0f, 0f), PinType.Icon2, "", true, false).m_iconElement;
         map.m_smallShipMarker.GetComponent<Image>().sprite = null;
