@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
@@ -496,13 +495,12 @@ public sealed class PerfectMapIcons : BaseUnityPlugin
     static bool IsBossPin(object pin)
     {
         if (pin == null || PinType == null) return false;
-        Type enumType = PinType;
 
         if (bossPinType == null)
         {
             // The Boss value is parsed once and kept. If the enum lacks it, every pin reports as
             // non-boss.
-            try { bossPinType = Enum.Parse(enumType, "Boss"); }
+            try { bossPinType = Enum.Parse(PinType, "Boss"); }
             catch { return false; }
         }
 
@@ -690,8 +688,7 @@ public sealed class PerfectMapIcons : BaseUnityPlugin
                     if (img != null) img.sprite = ns;
                 }
             }
-        object prefabValue = Get(map, "m_pinPrefab");
-        GameObject prefab = prefabValue as GameObject;
+        GameObject prefab = Get(map, "m_pinPrefab") as GameObject;
         if (prefab != null)
         {
             Transform checkedTransform = prefab.transform.Find("Checked");
@@ -740,8 +737,7 @@ public sealed class PerfectMapIcons : BaseUnityPlugin
                         ScaleIcon(image);
                 }
             }
-        object nLarge = Get(map, "m_biomeNameLarge");
-        TMP_Text lead = nLarge as TMP_Text;
+        TMP_Text lead = Get(map, "m_biomeNameLarge") as TMP_Text;
         // The game's font is captured before BuildUI so the panel label matches it.
         if (lead != null && lead.font != null) UIFont = lead.font;
         if (icons != null && locIcons != null)
@@ -945,7 +941,7 @@ public sealed class PerfectMapIcons : BaseUnityPlugin
     {
         if (map == null || PlayerShipSprite == null) return;
         // Unity's null check, so a destroyed map component is skipped.
-        if (!((map as Component) != null)) return;
+        if ((map as Component) == null) return;
         Image s = GetImage(Get(map, "m_smallShipMarker"));
         if (s != null)
         {
@@ -1003,13 +999,11 @@ public sealed class PerfectMapIcons : BaseUnityPlugin
 
     void BuildUI(object map)
     {
-        object raw = Get(map, "m_selectedIcon0");
-        Image first = raw as Image;
+        Image first = Get(map, "m_selectedIcon0") as Image;
         if (first == null || first.transform.parent == null) return;
         Button parent = first.transform.parent.GetComponent<Button>();
         if (parent == null) return;
-        Transform oldPanel = parent.transform.parent;
-        RectTransform oldRect = oldPanel as RectTransform;
+        RectTransform oldRect = parent.transform.parent as RectTransform;
         // The panel is only rebuilt once. A second call with the same panel returns here before
         // anything is cloned.
         if (oldRect == null || panel == oldRect.gameObject) return;
@@ -1018,15 +1012,13 @@ public sealed class PerfectMapIcons : BaseUnityPlugin
         panelCanvas = oldRect.GetComponentInParent<Canvas>();
         if (status != null) { UnityEngine.Object.Destroy(status.gameObject); status = null; }
 
-        RectTransform rt = oldRect;
-        rt.anchorMax = rt.anchorMin = new Vector2(1f, 0f);
-        rt.pivot = new Vector2(1f, 0f);
-        rt.anchoredPosition = new Vector2(-9f, 14f);
+        oldRect.anchorMax = oldRect.anchorMin = new Vector2(1f, 0f);
+        oldRect.pivot = new Vector2(1f, 0f);
+        oldRect.anchoredPosition = new Vector2(-9f, 14f);
         List<Button> buttons = new List<Button>();
         for (int i = 0; i < 5; i++)
         {
-            object rawButton = Get(map, "m_selectedIcon" + i);
-            Image icon = rawButton as Image;
+            Image icon = Get(map, "m_selectedIcon" + i) as Image;
             // All five stock buttons must exist. Otherwise the panel is left without extra
             // buttons.
             if (icon == null || icon.transform.parent == null) return;
@@ -1046,7 +1038,7 @@ public sealed class PerfectMapIcons : BaseUnityPlugin
             // Manual entries 0..4 are the stock buttons. Entries 5..13 give nine clones for types
             // 10, 21, 23 and 25..30, each selecting pin id 100 + type.
             int type = Manual[i], icon = 100 + type;
-            GameObject go = Instantiate(parent.gameObject, rt, false);
+            GameObject go = Instantiate(parent.gameObject, oldRect, false);
             go.name = "PerfectMapIcons_" + Names[type];
             extraButtons.Add(go);
             Button b = go.GetComponent<Button>();
@@ -1076,16 +1068,14 @@ public sealed class PerfectMapIcons : BaseUnityPlugin
                 { child.sprite = Sprites[type]; child.preserveAspect = true; }
             buttons.Add(b);
         }
-        object rawDeath = Get(map, "m_selectedIconDeath");
-        Image deathImage = rawDeath as Image;
+        Image deathImage = Get(map, "m_selectedIconDeath") as Image;
         if (deathImage != null)
         {
             Transform deathParentTransform = deathImage.transform.parent;
             Transform deathRow = deathParentTransform != null ? deathParentTransform.parent : null;
             RectTransform deathRect = deathRow as RectTransform ?? (deathRow != null ? deathRow.GetComponent<RectTransform>() : null);
             if (deathRect != null) ScaleY(deathRect, 39f / 30f);
-            object rawBoss = Get(map, "m_selectedIconBoss");
-            Image bossImage = rawBoss as Image;
+            Image bossImage = Get(map, "m_selectedIconBoss") as Image;
             if (bossImage != null && bossImage.transform.parent != null)
             {
                 Image row = bossImage.transform.parent.GetComponent<Image>();
@@ -1093,10 +1083,9 @@ public sealed class PerfectMapIcons : BaseUnityPlugin
             }
         }
         // The public position toggle and SharedPanel move left by 10% together.
-        object rawPublic = Get(map, "m_publicPosition");
         ApplyPublicPositionIcon(map);
-        Component public0 = rawPublic as Component;
-        if (public0 != null && public0.transform.parent != null) { Transform t = public0.transform.parent; ShiftX(t as RectTransform, -0.1f); }
+        Component public0 = Get(map, "m_publicPosition") as Component;
+        if (public0 != null && public0.transform.parent != null) ShiftX(public0.transform.parent as RectTransform, -0.1f);
         Transform sharedTransform = oldRect.parent;
         if (sharedTransform != null)
         {
@@ -1128,8 +1117,8 @@ public sealed class PerfectMapIcons : BaseUnityPlugin
             buttons[i].navigation = navigation;
         }
         // Shift only the native marker prompt.
-        Transform hints = oldRect.Find("iconhints");
-        if (hints != null) { RectTransform hintRect = hints as RectTransform; if (hintRect != null) { var p = hintRect.anchoredPosition; p.x = -24f; hintRect.anchoredPosition = p; } }
+        RectTransform hintRect = oldRect.Find("iconhints") as RectTransform;
+        if (hintRect != null) { var p = hintRect.anchoredPosition; p.x = -24f; hintRect.anchoredPosition = p; }
         Logger.LogInfo("Right map toolbar ready: 14 placeable icons; Hildir towers are automatic only.");
     }
 
