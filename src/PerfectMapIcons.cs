@@ -69,7 +69,7 @@ public sealed class PerfectMapIcons : BaseUnityPlugin
     GameObject panel;
     RectTransform panelRect;
     Canvas panelCanvas;
-    TMP_Text status;
+    TMP_Text header;
     ConfigEntry<string> locationOverrides;
     static Type UIInputHandlerType;
     static MethodInfo SelectIconMethod;
@@ -309,9 +309,9 @@ public sealed class PerfectMapIcons : BaseUnityPlugin
         {
             try
             {
-                int PinId = Convert.ToInt32(Enum.Parse(PinType, kv.Key));
+                int pinId = Convert.ToInt32(Enum.Parse(PinType, kv.Key));
                 Sprite s = Sprites[kv.Value];
-                if (s != null) ById[PinId] = s;
+                if (s != null) ById[pinId] = s;
             }
             catch { }
         }
@@ -737,9 +737,9 @@ public sealed class PerfectMapIcons : BaseUnityPlugin
                         ScaleIcon(image);
                 }
             }
-        TMP_Text lead = Get(map, "m_biomeNameLarge") as TMP_Text;
+        TMP_Text biomeName = Get(map, "m_biomeNameLarge") as TMP_Text;
         // The game's font is captured before BuildUI so the panel label matches it.
-        if (lead != null && lead.font != null) UIFont = lead.font;
+        if (biomeName != null && biomeName.font != null) UIFont = biomeName.font;
         if (icons != null && locIcons != null)
             Logger.LogInfo("Applied icon replacements to " + icons.Count + " pin entries and " + locIcons.Count + " location entries.");
         RefreshBossPins(map);
@@ -801,12 +801,12 @@ public sealed class PerfectMapIcons : BaseUnityPlugin
         r.sizeDelta = size;
         return r;
     }
-    static TMP_Text Label(Transform parent, string value, Vector2 pos, Vector2 size, int font)
+    static TMP_Text Label(Transform parent, string value, Vector2 pos, Vector2 size, int fontSize)
     {
         TextMeshProUGUI t = RectNode("Label", parent, pos, size).gameObject.AddComponent<TextMeshProUGUI>();
         if (UIFont != null) t.font = UIFont;
         t.text = value;
-        t.fontSize = font;
+        t.fontSize = fontSize;
         t.alignment = TextAlignmentOptions.Center;
         t.color = Color.white;
         t.raycastTarget = false;
@@ -1010,7 +1010,7 @@ public sealed class PerfectMapIcons : BaseUnityPlugin
         panel = oldRect.gameObject;
         panelRect = oldRect;
         panelCanvas = oldRect.GetComponentInParent<Canvas>();
-        if (status != null) { UnityEngine.Object.Destroy(status.gameObject); status = null; }
+        if (header != null) { UnityEngine.Object.Destroy(header.gameObject); header = null; }
 
         oldRect.anchorMax = oldRect.anchorMin = new Vector2(1f, 0f);
         oldRect.pivot = new Vector2(1f, 0f);
@@ -1052,9 +1052,9 @@ public sealed class PerfectMapIcons : BaseUnityPlugin
                 catch (Exception e) { if (Instance != null) Instance.Logger.LogError(e); }
             });
             // Manual slots remain pure mouse-click controls.
-            Component wheel = UIInputHandlerType != null ? go.GetComponent(UIInputHandlerType) : null;
+            Component inputHandler = UIInputHandlerType != null ? go.GetComponent(UIInputHandlerType) : null;
             // Removes the cloned input handler so the clone reacts only to clicks.
-            if (wheel != null) { ((Behaviour)wheel).enabled = false; Destroy(wheel); }
+            if (inputHandler != null) { ((Behaviour)inputHandler).enabled = false; Destroy(inputHandler); }
             // Reuse the clone's own frame as the selected highlight.
             Transform frameTransform = go.transform.Find("Selected");
             Image frame = frameTransform != null ? frameTransform.GetComponent<Image>() : null;
@@ -1084,8 +1084,8 @@ public sealed class PerfectMapIcons : BaseUnityPlugin
         }
         // The public position toggle and SharedPanel move left by 10% together.
         ApplyPublicPositionIcon(map);
-        Component public0 = Get(map, "m_publicPosition") as Component;
-        if (public0 != null && public0.transform.parent != null) ShiftX(public0.transform.parent as RectTransform, -0.1f);
+        Component publicPosition = Get(map, "m_publicPosition") as Component;
+        if (publicPosition != null && publicPosition.transform.parent != null) ShiftX(publicPosition.transform.parent as RectTransform, -0.1f);
         Transform sharedTransform = oldRect.parent;
         if (sharedTransform != null)
         {
@@ -1096,9 +1096,9 @@ public sealed class PerfectMapIcons : BaseUnityPlugin
         int rows = (buttons.Count + 1) / 2;
         oldRect.sizeDelta = new Vector2(120f, 52 * rows + 70);
         oldRect.transform.SetAsLastSibling();
-        status = Label(oldRect, GetMarkersLabel(), new Vector2(-108f, -4f), new Vector2(104f, 22f), 15);
-        var listRect = status.rectTransform;
-        listRect.anchorMax = listRect.anchorMin = new Vector2(1f, 1f);
+        header = Label(oldRect, GetMarkersLabel(), new Vector2(-108f, -4f), new Vector2(104f, 22f), 15);
+        var headerRect = header.rectTransform;
+        headerRect.anchorMax = headerRect.anchorMin = new Vector2(1f, 1f);
         for (int i = 0; i < buttons.Count; i++)
         {
             RectTransform r = buttons[i].transform as RectTransform;
@@ -1172,7 +1172,7 @@ public sealed class PerfectMapIcons : BaseUnityPlugin
         // destroyed sprites.
         if (harmony != null) { try { harmony.UnpatchSelf(); } catch (Exception e) { Logger.LogWarning(e.Message); } harmony = null; }
         StopAllCoroutines(); shipWatch = null;
-        if (status != null) { UnityEngine.Object.Destroy(status.gameObject); status = null; }
+        if (header != null) { UnityEngine.Object.Destroy(header.gameObject); header = null; }
         foreach (GameObject go in extraButtons) if (go != null) UnityEngine.Object.Destroy(go);
         extraButtons.Clear();
         if (PlayerSprite != null) { UnityEngine.Object.Destroy(PlayerSprite); PlayerSprite = null; }
